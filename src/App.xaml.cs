@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AllaVio
+{
+    public partial class App : Application
+    {
+    }
+}
