@@ -635,12 +635,12 @@ namespace AllaVio
                                     // stream.
                                     imageToDraw.RotateFlip(rotateFlip);
 
-                                    // 25.4 mm per inch: at DpiX 203, a 58 mm width gives 58 * 203
-                                    // / 25.4 ≈ 463.5.
-                                    double mmToPxFactorX = e.Graphics.DpiX / 25.4;
-                                    double mmToPxFactorY = e.Graphics.DpiY / 25.4;
+                                    // The page is drawn in hundredths of an inch, like MarginBounds, and an inch
+                                    // is 25.4 mm: a 58 mm width gives 58 * 100 / 25.4 ≈ 228.3.
+                                    double mmToPxFactorX = 100 / 25.4;
+                                    double mmToPxFactorY = 100 / 25.4;
 
-                                    // Рассчитываем размер этикетки в пикселях на основе фактических (с учетом ориентации) и DPI принтера
+                                    // Рассчитываем размер этикетки в сотых долях дюйма на основе фактических (с учетом ориентации)
                                     double scaledWidthPx = actualLabelWidthMm * mmToPxFactorX;
                                     double scaledHeightPx = actualLabelHeightMm * mmToPxFactorY;
 
@@ -668,7 +668,7 @@ namespace AllaVio
                                     double offsetY_initial = e.MarginBounds.Top + (e.MarginBounds.Height - scaledHeightPx) / 2;
                                     _logCallback?.Invoke($"Координаты центра: x={offsetX_initial}, y={offsetY_initial}");
 
-                                    // Рассчитываем смещение в пикселях на основе смещения в мм и DPI принтера
+                                    // Рассчитываем смещение в сотых долях дюйма на основе смещения в мм
                                     // mmToPxFactorX и mmToPxFactorY уже объявлены в предыдущем блоке
                                     double offsetXPx = labelOffsetXMm * mmToPxFactorX;
                                     double offsetYPx = labelOffsetYMm * mmToPxFactorY;
