@@ -496,8 +496,8 @@ namespace AllaVio
         /// Prints every entry of pages as one sheet in a single job. The method contains no await,
         /// so it runs to the end synchronously, including the blocking Print call, and returns an
         /// already finished task. It returns false for empty input, no printer name, a printer that
-        /// is not installed, or an exception outside the page handler. A page-level error only logs
-        /// and ends the job, and the method still returns true.
+        /// is not installed, or an exception anywhere, including a page error, which also ends the
+        /// job.
         /// </summary>
         public async Task<bool> PrintPngAsync(List<AllaVio.Controllers.PrintController.PngPageData> pages, string filename)
         {
@@ -569,6 +569,7 @@ namespace AllaVio
 
                     // Печать происходит синхронно в обработчике
                     int currentPageIndex = 0;
+                    bool pageFailed = false;
                     // The handler captures currentPageIndex; Print raises PrintPage repeatedly,
                     // and each call draws pages[currentPageIndex] and then advances the index.
                     printDocument.PrintPage += (sender, e) =>
@@ -707,7 +708,8 @@ namespace AllaVio
                         {
                             _logCallback?.Invoke($"Ошибка рендеринга/печати страницы {currentPageIndex + 1}: {exPage.Message}");
                             // An error on any page ends the job; sheets already produced stay in
-                            // it, and the method still reports success.
+                            // it, and the method reports failure.
+                            pageFailed = true;
                             e.HasMorePages = false;
                         }
                     };
@@ -717,7 +719,7 @@ namespace AllaVio
                     printDocument.Print();
 
                     _logCallback?.Invoke($"Печать документа '{printDocument.DocumentName}' на принтер '{printerName}' завершена.");
-                    return true;
+                    return !pageFailed;
                 }
             }
             catch (Exception ex)

@@ -103,7 +103,7 @@ namespace AllaVio
 
         /// <summary>
         /// Returns false for empty input, when no printer is selected, when the printer is missing,
-        /// or on any exception outside page rendering. A rendering error only stops further pages.
+        /// or on any exception. A rendering error also stops further pages.
         /// </summary>
         public async Task<bool> PrintPngAsync(List<PrintController.PngPageData>? pages, string filename)
         {
@@ -201,6 +201,7 @@ namespace AllaVio
                 Log($"   PaperSize (raw): {printDocument.DefaultPageSettings.PaperSize?.Width}x{printDocument.DefaultPageSettings.PaperSize?.Height} сотых дюйма");
 
                 int currentPageIndex = 0;
+                bool pageFailed = false;
 
                 // The index is captured by the lambda. HasMorePages drives one call per entry in
                 // pages.
@@ -262,6 +263,7 @@ namespace AllaVio
                     catch (Exception ex)
                     {
                         Log($"❌ Ошибка рендеринга: {ex.Message}\n{ex.StackTrace}");
+                        pageFailed = true;
                         e.HasMorePages = false;
                     }
                 };
@@ -272,7 +274,7 @@ namespace AllaVio
                 Log("\n========================================");
                 Log("✅ ПЕЧАТЬ ЗАВЕРШЕНА");
                 Log("========================================");
-                return true;
+                return !pageFailed;
             }
             catch (Exception ex)
             {
