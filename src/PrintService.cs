@@ -229,7 +229,7 @@ namespace AllaVio
                             Log($"   Исходное изображение: {originalImage.Width}x{originalImage.Height} px");
 
                             // Применяем поворот
-                            Image rotatedImage = new Bitmap(originalImage.Width, originalImage.Height);
+                            using Image rotatedImage = new Bitmap(originalImage.Width, originalImage.Height);
                             using (Graphics g = Graphics.FromImage(rotatedImage))
                             {
                                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
@@ -241,9 +241,9 @@ namespace AllaVio
                             float drawWidth = e.MarginBounds.Width;
                             float drawHeight = e.MarginBounds.Height;
                             
-                            // Применяем смещение в пикселях
-                            float offsetXPx = (float)(labelOffsetXMm / 25.4 * printerDpi);
-                            float offsetYPx = (float)(labelOffsetYMm / 25.4 * printerDpi);
+                            // Применяем смещение в сотых долях дюйма, как у MarginBounds
+                            float offsetXPx = (float)(labelOffsetXMm / 25.4 * 100);
+                            float offsetYPx = (float)(labelOffsetYMm / 25.4 * 100);
                             
                             float drawX = e.MarginBounds.Left + offsetXPx;
                             float drawY = e.MarginBounds.Top + offsetYPx;
