@@ -336,6 +336,8 @@ namespace AllaVio
 
         private void PrinterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // Items.Clear in LoadPrinters leaves no selection; the stored name is kept.
+            if (PrinterComboBox.SelectedItem == null) return;
             string selected = PrinterComboBox.SelectedItem?.ToString() ?? string.Empty;
             _appSettings.SelectedPrinterName = selected;
             LogMessage($"Выбран принтер: {selected}");

@@ -415,12 +415,13 @@ namespace AllaVio
 
         private void PrinterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // A null selection stores an empty name, which PrintPngAsync later rejects with an
-            // error.
+            // Items.Clear in LoadPrinters leaves no selection; the stored name is kept for the
+            // new list to match.
+            if (PrinterComboBox.SelectedItem == null) return;
             string selected = PrinterComboBox.SelectedItem?.ToString() ?? string.Empty;
             _appSettings.SelectedPrinterName = selected;
             LogMessage($"Выбран принтер: {selected}");
-            // Saves on every selection change, including those made by LoadPrinters.
+            // Saves on every new selection, including those made by LoadPrinters.
             SaveSettingsToProperties(); // Сохраняем в настройки при выборе принтера
         }
 
