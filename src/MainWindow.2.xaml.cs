@@ -58,10 +58,9 @@ namespace AllaVio
                 _appSettings.LabelWidthMm = 58;
             if (_appSettings.LabelHeightMm <= 0)
                 _appSettings.LabelHeightMm = 40;
-            // GetDisplayStringFromSettings does not list this value, so a fresh install shows the
-            // first combo box item.
+            // An enum name, so a fresh install shows the portrait item.
             if (string.IsNullOrEmpty(_appSettings.LabelOrientationString))
-                _appSettings.LabelOrientationString = OrientationPortrait;
+                _appSettings.LabelOrientationEnum = LabelOrientation.Portrait;
         }
 
         /// <summary>

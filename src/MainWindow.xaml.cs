@@ -90,10 +90,9 @@ namespace AllaVio
             }
             if (string.IsNullOrEmpty(_appSettings.LabelOrientationString))
             {
-                // GetDisplayStringFromSettings does not recognise this text, so an empty stored
-                // orientation is shown as "Альбомная". When LoadLabelOrientation selects that
-                // item, the change handler replaces the text with "Landscape" and saves it.
-                _appSettings.LabelOrientationString = OrientationPortrait; // Значение по умолчанию
+                // An enum name, the form GetDisplayStringFromSettings maps, so an empty stored
+                // orientation is shown as "Книжная".
+                _appSettings.LabelOrientationEnum = LabelOrientation.Portrait; // Значение по умолчанию
             }
         }
 
