@@ -293,7 +293,10 @@ namespace AllaVio
                 catch (Exception ex)
                 {
                     LogMessage("Ошибка запуска сервера: " + ex.Message);
+                    _webApiHost.Dispose();
                     _webApiHost = null;
+                    _cancellationTokenSource.Dispose();
+                    _cancellationTokenSource = null;
                 }
             }
             else

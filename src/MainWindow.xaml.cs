@@ -368,7 +368,10 @@ namespace AllaVio
                 {
                     LogMessage($"Ошибка запуска сервера: {ex.Message}");
                     // Resetting to null makes the next call try a fresh start.
+                    _webApiHost.Dispose();
                     _webApiHost = null;
+                    _cancellationTokenSource.Dispose();
+                    _cancellationTokenSource = null;
                 }
             }
             else
