@@ -14,7 +14,6 @@ namespace AllaVio
         private string _selectedPrinterName = string.Empty;
         private double _labelWidthMm = 58;
         private double _labelHeightMm = 40;
-        // Новая настройка ориентации
         private string _labelOrientationString = "Landscape"; // Строковое представление для сохранения/загрузки
         private double _labelOffsetXMm;
         private double _labelOffsetYMm;

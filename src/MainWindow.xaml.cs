@@ -28,7 +28,7 @@ namespace AllaVio
         /// starting and stopping, and every stop path sets it back to null.
         /// </summary>
         private WebApiHost _webApiHost;
-        private readonly string _listenUrl = "http://localhost:1234"; // Или из настроек
+        private readonly string _listenUrl = "http://localhost:1234";
         /// <summary>
         /// Created once and never replaced, so the controls, the persisted settings and the
         /// WebApiHost all receive this same object.
@@ -337,7 +337,6 @@ namespace AllaVio
         }
 
         // Обработчик события для ComboBox ориентации
-        // Этот обработчик теперь явно связан в XAML
         private void LabelOrientationComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Runs for the user's picks and also for the programmatic selection made in
@@ -673,7 +672,6 @@ namespace AllaVio
                                     _logCallback?.Invoke($"Координаты центра: x={offsetX_initial}, y={offsetY_initial}");
 
                                     // Рассчитываем смещение в сотых долях дюйма на основе смещения в мм
-                                    // mmToPxFactorX и mmToPxFactorY уже объявлены в предыдущем блоке
                                     double offsetXPx = labelOffsetXMm * mmToPxFactorX;
                                     double offsetYPx = labelOffsetYMm * mmToPxFactorY;
                                     _logCallback?.Invoke($"Смещение (пикс): x={offsetXPx}, y={offsetYPx}");
