@@ -640,25 +640,25 @@ namespace AllaVio
 
                                     // The page is drawn in hundredths of an inch, like MarginBounds, and an inch
                                     // is 25.4 mm: a 58 mm width gives 58 * 100 / 25.4 ≈ 228.3.
-                                    double mmToPxFactorX = 100 / 25.4;
-                                    double mmToPxFactorY = 100 / 25.4;
+                                    double mmToPageUnitsX = 100 / 25.4;
+                                    double mmToPageUnitsY = 100 / 25.4;
 
                                     // Рассчитываем размер этикетки в сотых долях дюйма на основе фактических (с учетом ориентации)
-                                    double scaledWidthPx = actualLabelWidthMm * mmToPxFactorX;
-                                    double scaledHeightPx = actualLabelHeightMm * mmToPxFactorY;
+                                    double scaledWidth = actualLabelWidthMm * mmToPageUnitsX;
+                                    double scaledHeight = actualLabelHeightMm * mmToPageUnitsY;
 
-                                    _logCallback?.Invoke($"Рассчитанный размер этикетки для печати (с учетом ориентации): {scaledWidthPx}x{scaledHeightPx} пикс");
+                                    _logCallback?.Invoke($"Рассчитанный размер этикетки для печати (с учетом ориентации): {scaledWidth}x{scaledHeight} пикс");
 
                                     // Масштабирование, если этикетка больше области печати (с учетом полей)
-                                    double scaleX = e.MarginBounds.Width / scaledWidthPx;
-                                    double scaleY = e.MarginBounds.Height / scaledHeightPx;
+                                    double scaleX = e.MarginBounds.Width / scaledWidth;
+                                    double scaleY = e.MarginBounds.Height / scaledHeight;
                                     double scale = Math.Min(scaleX, scaleY);
 
                                     if (scale < 1.0)
                                     {
-                                        scaledWidthPx *= scale;
-                                        scaledHeightPx *= scale;
-                                        _logCallback?.Invoke($"Этикетка масштабирована до {scaledWidthPx}x{scaledHeightPx} пикс для помещения в область.");
+                                        scaledWidth *= scale;
+                                        scaledHeight *= scale;
+                                        _logCallback?.Invoke($"Этикетка масштабирована до {scaledWidth}x{scaledHeight} пикс для помещения в область.");
                                     }
                                     else
                                     {
@@ -667,17 +667,17 @@ namespace AllaVio
 
                                     // Центрируем этикетку на листе A4
                                     // Учитываем поля
-                                    double offsetX_initial = e.MarginBounds.Left + (e.MarginBounds.Width - scaledWidthPx) / 2;
-                                    double offsetY_initial = e.MarginBounds.Top + (e.MarginBounds.Height - scaledHeightPx) / 2;
-                                    _logCallback?.Invoke($"Координаты центра: x={offsetX_initial}, y={offsetY_initial}");
+                                    double centeredX = e.MarginBounds.Left + (e.MarginBounds.Width - scaledWidth) / 2;
+                                    double centeredY = e.MarginBounds.Top + (e.MarginBounds.Height - scaledHeight) / 2;
+                                    _logCallback?.Invoke($"Координаты центра: x={centeredX}, y={centeredY}");
 
                                     // Рассчитываем смещение в сотых долях дюйма на основе смещения в мм
-                                    double offsetXPx = labelOffsetXMm * mmToPxFactorX;
-                                    double offsetYPx = labelOffsetYMm * mmToPxFactorY;
-                                    _logCallback?.Invoke($"Смещение (пикс): x={offsetXPx}, y={offsetYPx}");
+                                    double offsetX = labelOffsetXMm * mmToPageUnitsX;
+                                    double offsetY = labelOffsetYMm * mmToPageUnitsY;
+                                    _logCallback?.Invoke($"Смещение (пикс): x={offsetX}, y={offsetY}");
 
-                                    double finalDrawX = offsetX_initial + offsetXPx;
-                                    double finalDrawY = offsetY_initial + offsetYPx;
+                                    double finalDrawX = centeredX + offsetX;
+                                    double finalDrawY = centeredY + offsetY;
                                     // The rotated image is stretched to exactly this box, whatever
                                     // its own aspect ratio. The int casts truncate position and
                                     // size, so 352.8 becomes 352.
@@ -688,8 +688,8 @@ namespace AllaVio
                                         imageToDraw,
                                         (int)finalDrawX, // Используем скорректированные координаты
                                         (int)finalDrawY, // Используем скорректированные координаты
-                                        (int)scaledWidthPx,
-                                        (int)scaledHeightPx);
+                                        (int)scaledWidth,
+                                        (int)scaledHeight);
 
                                     // Освобождаем память
                                     imageToDraw.Dispose();
