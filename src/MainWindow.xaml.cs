@@ -27,14 +27,14 @@ namespace AllaVio
         /// Null means no host is running: StartStopButton_Click uses this to choose between
         /// starting and stopping, and every stop path sets it back to null.
         /// </summary>
-        private WebApiHost _webApiHost;
+        private WebApiHost? _webApiHost;
         private readonly string _listenUrl = "http://localhost:1234";
         /// <summary>
         /// Created once and never replaced, so the controls, the persisted settings and the
         /// WebApiHost all receive this same object.
         /// </summary>
         private readonly AppSettings _appSettings = new AppSettings();
-        private CancellationTokenSource _cancellationTokenSource;
+        private CancellationTokenSource? _cancellationTokenSource;
         private const string OrientationLandscape = "Альбомный";
         private const string OrientationPortrait = "Книжный";
         private const string OrientationLandscape180 = "Альбомный 180";
